@@ -3,7 +3,6 @@ using HarmonyLib;
 using UnityEngine;
 using FistVR;
 using BepInEx;
-using OtherLoader;
 
 /// <summary>
 /// Holds a firearm's feeding and loading settings as they were before any addon changed them, so
