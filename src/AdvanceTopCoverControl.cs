@@ -449,7 +449,7 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
         }
 
         // Check if angle is in intermediate middle state (not at rest, not at closed)
-        if (m_currentAngle <= MinMaxAngle.x + 0.5f || m_currentAngle >= MinMaxAngle.y - 0.5f)
+        if (m_currentAngle <= MinMaxAngle.x + 0.01f || m_currentAngle >= MinMaxAngle.y - 0.01f)
         {
             return;
         }
