@@ -394,10 +394,9 @@ public class BeltMagazinePhysics : MonoBehaviour
             }
         }
 
-        // The round count may never exceed the display bullets, since each live round needs a
-        // visible bullet.
-        int maxAllowedRounds = (mag.DisplayBullets != null && mag.DisplayBullets.Length > 0) ? mag.DisplayBullets.Length : mag.m_capacity;
-        mag.m_numRounds = Mathf.Clamp(mag.m_numRounds, 0, maxAllowedRounds);
+        // The round count may never exceed the capacity, since each live round needs a data slot.
+        // Rounds past the display bullets stay counted; PositionBullets shows what bullets there are.
+        mag.m_numRounds = Mathf.Clamp(mag.m_numRounds, 0, mag.m_capacity);
     }
 
     private void Awake()
