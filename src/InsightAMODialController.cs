@@ -222,6 +222,7 @@ public class InsightAMODialController : FVRInteractiveObject
     {
         if (this.ModeKnobMesh == null || this.ModeKnobYRotations.Length <= this._currentModeIndex)
         {
+            this.EnforceReticleClamping();
             return;
         }
 

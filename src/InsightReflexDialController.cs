@@ -190,7 +190,11 @@ public class InsightReflexDialController : FVRInteractiveObject
 
     private void Update()
     {
-        if (ModeKnobMesh == null || ModeKnobYRotations.Length <= _currentModeIndex) return;
+        if (ModeKnobMesh == null || ModeKnobYRotations.Length <= _currentModeIndex)
+        {
+            EnforceReticleClamping();
+            return;
+        }
         
         float targetYRot = ModeKnobYRotations[_currentModeIndex];
         float prevYRot = _currentKnobYRotation;
