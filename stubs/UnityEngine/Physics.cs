@@ -249,7 +249,7 @@ namespace UnityEngine
             else s_ignoredPairs.Remove(PairKey(a, b));
         }
 
-        internal static bool IsIgnored(Collider a, Collider b) { return s_ignoredPairs.Contains(PairKey(a, b)); }
+        public static bool GetIgnoreCollision(Collider a, Collider b) { return s_ignoredPairs.Contains(PairKey(a, b)); }
 
         private static List<Collider> QueryColliders(int layerMask, QueryTriggerInteraction triggers)
         {
@@ -323,7 +323,7 @@ namespace UnityEngine
                 {
                     Collider a = all[i], b = all[j];
                     if (!a.isTrigger && !b.isTrigger) continue;
-                    if (a.transform.root == b.transform.root || IsIgnored(a, b)) continue;
+                    if (a.transform.root == b.transform.root || GetIgnoreCollision(a, b)) continue;
                     if (!a.bounds.Intersects(b.bounds)) continue;
                     long key = PairKey(a, b);
                     contacts.Add(key);
