@@ -14,13 +14,6 @@ namespace BepInEx
     {
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid;
-            Name = name;
-            Version = version;
         }
-
-        public string GUID { get; private set; }
-        public string Name { get; private set; }
-        public string Version { get; private set; }
     }
 }

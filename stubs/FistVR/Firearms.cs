@@ -33,16 +33,14 @@ namespace FistVR
     public enum FireArmRoundClass
     {
         FMJ,
-        AP,
-        Tracer
+        AP
     }
 
     public enum FirearmAudioEventType
     {
         TopCoverUp,
         TopCoverDown,
-        HandleDown,
-        Shots
+        HandleDown
     }
 
     public enum FVRTailSoundClass
@@ -144,11 +142,11 @@ namespace FistVR
         /// <summary>Audio events played through PlayAudioEvent, in order.</summary>
         public readonly List<FirearmAudioEventType> PlayedAudioEvents = new List<FirearmAudioEventType>();
 
-        public float TriggerThreshold = 0.7f;
+        private const float TriggerThreshold = 0.7f;
         protected float m_triggerFloat;
         private bool m_triggerPulled;
 
-        public void PlayAudioEvent(FirearmAudioEventType eventType, float pitchMod = 1f)
+        public void PlayAudioEvent(FirearmAudioEventType eventType)
         {
             PlayedAudioEvents.Add(eventType);
         }

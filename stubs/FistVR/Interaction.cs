@@ -208,7 +208,6 @@ namespace FistVR
         public Transform PoseOverride;
 
         private bool m_storedIsKinematic;
-        private float m_storedMass = 1f;
 
         public override void Awake()
         {
@@ -221,7 +220,6 @@ namespace FistVR
         {
             if (RootRigidbody == null) return;
             m_storedIsKinematic = RootRigidbody.isKinematic;
-            m_storedMass = RootRigidbody.mass;
             Destroy(RootRigidbody);
         }
 
@@ -230,7 +228,6 @@ namespace FistVR
             if (RootRigidbody != null) return;
             RootRigidbody = gameObject.AddComponent<Rigidbody>();
             RootRigidbody.isKinematic = m_storedIsKinematic;
-            RootRigidbody.mass = m_storedMass;
         }
 
         public virtual void SetQuickBeltSlot(FVRQuickBeltSlot slot) { QuickbeltSlot = slot; }

@@ -22,7 +22,6 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Bounds bounds;
     }
 
     public class Material : Object
@@ -48,21 +47,19 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color;
-        /// <summary>Centres of the spheres drawn, and the lines and meshes drawn, since the last reset.</summary>
+        /// <summary>Centres of the spheres drawn, and the lines drawn, since the last reset.</summary>
         public static readonly List<Vector3> Spheres = new List<Vector3>();
         public static readonly List<KeyValuePair<Vector3, Vector3>> Lines = new List<KeyValuePair<Vector3, Vector3>>();
-        public static readonly List<Vector3> Meshes = new List<Vector3>();
 
         internal static void ResetState()
         {
             Spheres.Clear();
             Lines.Clear();
-            Meshes.Clear();
         }
 
         public static void DrawSphere(Vector3 center, float radius) { Spheres.Add(center); }
         public static void DrawLine(Vector3 from, Vector3 to) { Lines.Add(new KeyValuePair<Vector3, Vector3>(from, to)); }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { Meshes.Add(position); }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -39,7 +39,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return !IsNull(o); }
         public override bool Equals(object other) { return other is Object && this == (Object)other; }
         public override int GetHashCode() { return m_id; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
@@ -109,7 +108,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Console.WriteLine(message); }
-        public static void Log(object message, Object context) { Console.WriteLine(message); }
         public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
         public static void LogWarning(object message, Object context) { Console.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.WriteLine("Error: " + message); }
@@ -130,8 +128,6 @@ namespace UnityEngine
 
         public string tag = "Untagged";
         public int layer;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -358,14 +354,6 @@ namespace UnityEngine
         public static Object Clone(Object original, Transform parent, bool setPose, Vector3 position, Quaternion rotation)
         {
             GameObject source = original is Component ? ((Component)original).gameObject : original as GameObject;
-            if (source == null)
-            {
-                Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, new Dictionary<Object, Object>());
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
-
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(new ReferenceComparer());
             GameObject root = CopyHierarchy(source, map);
             root.name = source.name + "(Clone)";

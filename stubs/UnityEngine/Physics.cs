@@ -62,7 +62,6 @@ namespace UnityEngine
         public Vector3 angularVelocity;
         public bool isKinematic;
         public bool detectCollisions = true;
-        public float mass = 1f;
     }
 
     public abstract class Collider : Component
@@ -207,16 +206,9 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public bool convex;
-        public Mesh sharedMesh;
 
-        public override Bounds bounds
-        {
-            get
-            {
-                Bounds local = sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-                return BoundsOfLocalBox(transform, local.center, local.size);
-            }
-        }
+        /// <summary>The stand-in holds no mesh: the collider is the point at its transform.</summary>
+        public override Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 
         public override Vector3 ClosestPoint(Vector3 position) { return bounds.ClosestPoint(position); }
     }
@@ -224,7 +216,6 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true;
 
         private static readonly HashSet<long> s_ignoredPairs = new HashSet<long>();
         private static HashSet<long> s_triggerContacts = new HashSet<long>();
@@ -232,7 +223,6 @@ namespace UnityEngine
         internal static void ResetState()
         {
             gravity = new Vector3(0f, -9.81f, 0f);
-            queriesHitTriggers = true;
             s_ignoredPairs.Clear();
             s_triggerContacts.Clear();
         }
@@ -253,7 +243,7 @@ namespace UnityEngine
 
         private static List<Collider> QueryColliders(int layerMask, QueryTriggerInteraction triggers)
         {
-            bool hitTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool hitTriggers = triggers != QueryTriggerInteraction.Ignore;
             List<Collider> list = new List<Collider>();
             foreach (Collider c in Resources.FindObjectsOfTypeAll<Collider>())
             {
