@@ -226,7 +226,7 @@ namespace FistVR
         }
 
         /// <summary>A shot: the mounted muzzle devices hear it, then the scene's shot event.</summary>
-        public void Fire()
+        private void Fire()
         {
             foreach (MuzzleDevice device in GetComponentsInChildren<MuzzleDevice>())
             {
