@@ -291,6 +291,10 @@ public class BeltBoxTests : EngineTest
         _physics.BulletTemplate = _box.DisplayBullets[0];
         _physics.GeneratorRoundCount = 5;
         _physics.GenerateBeltRounds();
+        for (int i = 0; i < 5; i++)
+        {
+            Assert.True(Vector3.Distance(_exit.position + Vector3.down * (_physics.NodeDistance * i), _box.DisplayBullets[i].transform.position) < 1e-4f);
+        }
         Step();
         Assert.Equal(new[] { "Bullet_00", "Bullet_01", "Bullet_02", "Bullet_03", "Bullet_04" }, _box.DisplayBullets.Select(b => b.name));
         Assert.Equal(5, container.childCount);
@@ -317,19 +321,6 @@ public class BeltBoxTests : EngineTest
         Gizmos.Lines.Clear();
         _boxObject.SendMessage("OnDrawGizmos");
         Assert.Equal(nodes.Length - 1, Gizmos.Lines.Count);
-    }
-
-    [Fact]
-    public void GeneratedBulletsLieAlongTheExitAxis()
-    {
-        Start();
-        _physics.BulletTemplate = _box.DisplayBullets[0];
-        _physics.GeneratorRoundCount = 5;
-        _physics.GenerateBeltRounds();
-        for (int i = 0; i < 5; i++)
-        {
-            Assert.True(Vector3.Distance(_exit.position + Vector3.down * (_physics.NodeDistance * i), _box.DisplayBullets[i].transform.position) < 1e-4f);
-        }
     }
 
     [Fact]
