@@ -420,9 +420,9 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
                 // Stop slamming animation once handle reaches forward position
                 if (TargetChargingHandle.CurPos == OpenBoltChargingHandle.BoltHandlePos.Forward)
                 {
-                    // A speed of 0 puts back the manual, non-returning handle once the slam has
-                    // carried it home.
-                    TargetChargingHandle.ForwardSpeed = 0f; // Restore lockup setting
+                    // Once the slam has carried it home the handle gets back what Start left:
+                    // 0 for the manual, non-returning handle, else its own speed.
+                    TargetChargingHandle.ForwardSpeed = EnableManualChargingHandle ? 0f : m_origHandleForwardSpeed;
                     m_isSlingshotMoving = false;
                 }
             }
@@ -1004,8 +1004,8 @@ public class AdvanceTopCoverControl : FVRFireArmTopCoverAdvanced
                 }
             }
 
-            // Check slam misfeed and random latch chance
-            if (FireArm != null && !FireArm.IsTopCoverUp)
+            // Check slam misfeed and random latch chance on a cover let go shut
+            if (FireArm != null && angleBeforeSnap <= SnappingThresholds.x)
             {
                 TryTriggerSlamMisfeed(handSpeed);
                 RollForMislatch();

@@ -1469,7 +1469,7 @@ public class BeltMagazinePhysics : MonoBehaviour
                         // The link is turned about the bullet's local Z so its up axis points
                         // along the belt toward the next round, projected into the plane of the
                         // tray.
-                        Vector3 localDir = Quaternion.Inverse(anchorRot) * worldDir;
+                        Vector3 localDir = Quaternion.Inverse(finalRot) * worldDir;
                         Vector3 projected = Vector3.ProjectOnPlane(localDir, Vector3.forward).normalized;
                         if (projected.sqrMagnitude > SqrMagnitudeEpsilon)
                         {

@@ -129,6 +129,23 @@ public class BeltBoxTests : EngineTest
     }
 
     [Fact]
+    public void TrayLinksPointAtTheNextRoundInTheBulletsFrame()
+    {
+        _physics.FeedTrayRotationOffset = new Vector3(0f, 0f, 40f);
+        Start();
+        BringToGun();
+        Assert.True(LoadsWithinFiveSteps());
+        Step();
+
+        for (int i = 0; i + 1 < _physics.SnappedFeedTrayRounds; i++)
+        {
+            Transform link = _box.DisplayBullets[i].transform.Find("Link");
+            Vector3 toNext = _gun.BeltDD.ProxyRounds[i + 1].position - _gun.BeltDD.ProxyRounds[i].position;
+            Assert.True(Vector3.Angle(link.up, toNext) < 0.1f);
+        }
+    }
+
+    [Fact]
     public void HangingChainRestsBelowExitAboveFloor()
     {
         _box.m_numRounds = 5;

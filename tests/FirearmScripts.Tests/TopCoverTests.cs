@@ -240,7 +240,8 @@ public class TopCoverTests : EngineTest
         Start();
         FVRFirearmBeltDisplayData belt = Belt(3);
 
-        Drag(45f);
+        Drag(45f, new Vector3(0f, -3f, 0f));
+        Assert.Equal(3, belt.BeltRounds.Count);
         Drag(5f, new Vector3(0f, -2f, 0f));
         Assert.Equal(3, belt.BeltRounds.Count);
 
@@ -261,6 +262,7 @@ public class TopCoverTests : EngineTest
         _cover.MislatchChance = 1f;
         Start();
         Drag(45f);
+        Assert.Equal(45f, _cover.GetAngle(), 2);
 
         Drag(5f);
 
@@ -312,6 +314,25 @@ public class TopCoverTests : EngineTest
         Object.Destroy(_cover);
         Step();
         Assert.Equal(1f, handle.ForwardSpeed);
+    }
+
+    [Fact]
+    public void SlamEndGivesAnAutoReturningHandleItsSpeedBack()
+    {
+        OpenBoltChargingHandle handle = Child(_gunObject, "Handle").AddComponent<OpenBoltChargingHandle>();
+        handle.ForwardSpeed = 2.5f;
+        _cover.EnableManualChargingHandle = false;
+        _cover.SlingshotPopCoverChance = 0f;
+        _cover.SlingshotWasteAmmoChance = 0f;
+        Start();
+
+        handle.CurPos = OpenBoltChargingHandle.BoltHandlePos.Rear;
+        _gun.Bolt.CurPos = OpenBoltReceiverBolt.BoltPos.Forward;
+        Step();
+        Assert.Equal(_cover.SlingshotSpeed, handle.ForwardSpeed);
+        handle.CurPos = OpenBoltChargingHandle.BoltHandlePos.Forward;
+        Step();
+        Assert.Equal(2.5f, handle.ForwardSpeed);
     }
 
     [Fact]
