@@ -90,7 +90,29 @@ public class FirearmMagazineAddonStateTracker : MonoBehaviour
                 this.OriginalMagazineOutAudio = value.AudioClipSet.MagazineOut;
             }
             
-            // Keeps a reference to the magazine seated at cache time, or null if none was seated.
-            this.OriginalReceiverMagazine = value.Magazine;
+            // Keeps a reference to the built-in magazine seated at cache time, or null if none was.
+            this.OriginalReceiverMagazine = value.Magazine != null && value.Magazine.IsIntegrated ? value.Magazine : null;
+
+            // The release button and delinker originals, for the receiver types that have them.
+            if (value is ClosedBoltWeapon a)
+            {
+                this.OrigMagReleaseState = a.HasMagReleaseButton;
+                this.OrigUsesDelinker = a.UsesDelinker;
+                this.OrigDelinkerSystem = a.DelinkerSystem;
+            }
+            else if (value is OpenBoltReceiver b)
+            {
+                this.OrigMagReleaseState = b.HasMagReleaseButton;
+                this.OrigUsesDelinker = b.UsesDelinker;
+                this.OrigDelinkerSystem = b.DelinkerSystem;
+            }
+            else if (value is Handgun c)
+            {
+                this.OrigMagReleaseState = c.HasMagReleaseButton;
+            }
+            else if (value is BoltActionRifle d)
+            {
+                this.OrigMagReleaseState = d.HasMagEjectionButton;
+            }
         }
 }

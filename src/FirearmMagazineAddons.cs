@@ -206,27 +206,38 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                     Debug.Log($"[FirearmMagazineAddons] Equipping - Main Firearm assigned: {value.name}");
                 }
 
+                // Retrieve or attach receiver state tracker to cache and track multiple active addons decentrally
+                var tracker = value.GetComponent<FirearmMagazineAddonStateTracker>();
+                // The tracker is created and filled with the receiver's baselines only by the
+                // first addon fitted. Later addons find it already present and do not re-cache, so
+                // restoration always goes back to the state from before any addon changed the gun.
+                if (tracker == null)
+                {
+                    tracker = value.gameObject.AddComponent<FirearmMagazineAddonStateTracker>();
+                    tracker.CacheReceiverOriginalStates(value);
+                }
+
                 // The magazine already in the gun is dealt with before any settings change. A
-                // built-in one is destroyed outright, while a detachable one or a belt box is
-                // ejected.
+                // built-in one is set inactive for the tracker to restore, while a detachable one
+                // or a belt box is ejected.
                 if (value.Magazine != null)
                 {
                     if (value.Magazine.IsIntegrated)
                     {
                         if (EnableDebugLogging)
                         {
-                            Debug.Log($"[FirearmMagazineAddons] Equipping - Silently destroying internal magazine: {value.Magazine.name}");
+                            Debug.Log($"[FirearmMagazineAddons] Equipping - Silently disabling internal magazine: {value.Magazine.name}");
                         }
                         FVRFireArmMagazine intMag = value.Magazine;
                         // The firearm's reference is cleared before the magazine object is
-                        // destroyed. Its parent and child links are also cut, so no chain keeps
-                        // pointing at the destroyed object.
+                        // disabled. Its parent and child links are also cut, so no chain keeps
+                        // pointing at the stored magazine.
                         value.Magazine = null;
                         if (intMag != null)
                         {
                             intMag.SetMagChild(null);
                             intMag.SetMagParent(null);
-                            UnityEngine.Object.Destroy(intMag.gameObject);
+                            intMag.gameObject.SetActive(false);
                         }
                     }
                     else
@@ -340,16 +351,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                     AdvancedMagGrabTrigger.IsBeltBoxGrabTrigger = OverridesBeltFed;
                 }
 
-                // Retrieve or attach receiver state tracker to cache and track multiple active addons decentrally
-                var tracker = value.GetComponent<FirearmMagazineAddonStateTracker>();
-                // The tracker is created and filled with the receiver's baselines only by the
-                // first addon fitted. Later addons find it already present and do not re-cache, so
-                // restoration always goes back to the state from before any addon changed the gun.
-                if (tracker == null)
-                {
-                    tracker = value.gameObject.AddComponent<FirearmMagazineAddonStateTracker>();
-                    tracker.CacheReceiverOriginalStates(value);
-                }
                 // Each fitted addon adds one to the count, and CleanupAddon removes one. The
                 // receiver is fully torn down only when the count reaches zero.
                 tracker.ActiveAddonCount++;
@@ -827,14 +828,14 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                 firearm.MagazineMountPos = tracker.OriginalMagazineMountPos;
                 firearm.MagazineEjectPos = tracker.OriginalMagazineEjectPos;
                 if (MagazineWellTrigger != null) MagazineWellTrigger.FireArm = null;
+            }
 
-                if (firearm.AudioClipSet != null)
-                {
-                    // The mag sounds are restored only by parts that override detachable
-                    // magazines. This also undoes the swaps made in Update.
-                    firearm.AudioClipSet.MagazineIn = tracker.OriginalMagazineInAudio;
-                    firearm.AudioClipSet.MagazineOut = tracker.OriginalMagazineOutAudio;
-                }
+            if (firearm.AudioClipSet != null)
+            {
+                // The mag sounds are restored by every part, which also undoes the swaps made in
+                // Update.
+                firearm.AudioClipSet.MagazineIn = tracker.OriginalMagazineInAudio;
+                firearm.AudioClipSet.MagazineOut = tracker.OriginalMagazineOutAudio;
             }
 
             // 3. Restore internal magazine settings
@@ -913,9 +914,8 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                 firearm.BeltBoxMountPos = tracker.OriginalBeltBoxMountPos;
                 firearm.BeltBoxEjectPos = tracker.OriginalBeltBoxEjectPos;
                 firearm.RequiresBoltBackToSeatBelt = tracker.OriginalRequiresBoltBack;
-                // RestoreDelinker is called for every belt-fed part, whether or not it changed the
-                // delinker. It writes back whatever the tracker holds.
-                RestoreDelinker(firearm, tracker);
+                // The delinker is restored only by a part that changed it.
+                if (DelinkerSystemOverride != null) RestoreDelinker(firearm, tracker);
                 if (BeltRemovalTrigger != null) BeltRemovalTrigger.FireArm = null;
             }
 
@@ -977,27 +977,23 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     private void ModifyMagReleaseButton(FVRFireArm firearm, bool enableButton, FirearmMagazineAddonStateTracker tracker)
     {
         // Only these four receiver types have a release button setting. For any other type nothing
-        // is changed and nothing is stored.
+        // is changed. The tracker stored the original when it was created.
         if (firearm is ClosedBoltWeapon a)
         {
-            tracker.OrigMagReleaseState = a.HasMagReleaseButton;
             a.HasMagReleaseButton = enableButton;
         }
         else if (firearm is OpenBoltReceiver b)
         {
-            tracker.OrigMagReleaseState = b.HasMagReleaseButton;
             b.HasMagReleaseButton = enableButton;
         }
         else if (firearm is Handgun c)
         {
-            tracker.OrigMagReleaseState = c.HasMagReleaseButton;
             c.HasMagReleaseButton = enableButton;
         }
         else if (firearm is BoltActionRifle d)
         {
             // Bolt-action rifles use a differently named flag, HasMagEjectionButton, for the same
             // purpose.
-            tracker.OrigMagReleaseState = d.HasMagEjectionButton;
             d.HasMagEjectionButton = enableButton;
         }
     }
@@ -1029,11 +1025,9 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     private void ModifyDelinker(FVRFireArm firearm, bool enableDelinker, ParticleSystem customSystem, FirearmMagazineAddonStateTracker tracker)
     {
         // Only closed-bolt and open-bolt receivers have a delinker. For other types nothing is
-        // changed or stored.
+        // changed. The tracker stored the originals when it was created.
         if (firearm is ClosedBoltWeapon a)
         {
-            tracker.OrigUsesDelinker = a.UsesDelinker;
-            tracker.OrigDelinkerSystem = a.DelinkerSystem;
             a.UsesDelinker = enableDelinker;
             // Without a custom system, the receiver keeps its own particle system even though
             // UsesDelinker is changed.
@@ -1041,8 +1035,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
         }
         else if (firearm is OpenBoltReceiver b)
         {
-            tracker.OrigUsesDelinker = b.UsesDelinker;
-            tracker.OrigDelinkerSystem = b.DelinkerSystem;
             b.UsesDelinker = enableDelinker;
             if (customSystem != null) b.DelinkerSystem = customSystem;
         }

@@ -119,7 +119,7 @@ public class MagazineAddonTests : EngineTest
     }
 
     [Fact]
-    public void InternalMagazineReplacesTheReceiversAndIsDestroyedOnRemoval()
+    public void InternalMagazineStandsInForTheBuiltInOneUntilRemoval()
     {
         FirearmMagazineAddons addon = Part("Tube");
         addon.EnablesInternalMagazine = true;
@@ -131,13 +131,15 @@ public class MagazineAddonTests : EngineTest
         FVRFireArmMagazine integrated = new GameObject("Integrated").AddComponent<FVRFireArmMagazine>();
         integrated.IsIntegrated = true;
         integrated.Load(_gun);
+        FVRFireArmMagazineReloadTrigger gunReload = Child(_gunObject, "GunReload").AddComponent<FVRFireArmMagazineReloadTrigger>();
+        gunReload.Magazine = integrated;
 
         Fit(addon);
         Assert.Same(addon.InternalMagazine, _gun.Magazine);
         Assert.Same(addon.InternalMagazine, reload.Magazine);
         Assert.False(_grabTrigger.activeSelf);
         Step();
-        Assert.True(integrated == null);
+        Assert.False(integrated.gameObject.activeSelf);
         Assert.Same(holder.transform, addon.InternalMagazine.transform.parent);
         Assert.Equal(new Vector3(0f, 0.01f, 0.2f), addon.InternalMagazine.transform.localPosition);
 
@@ -145,7 +147,9 @@ public class MagazineAddonTests : EngineTest
         Remove(addon);
         Step();
         Assert.True(internalMag == null);
-        Assert.Null(_gun.Magazine);
+        Assert.Same(integrated, _gun.Magazine);
+        Assert.True(integrated.gameObject.activeSelf);
+        Assert.Same(integrated, gunReload.Magazine);
         Assert.True(_grabTrigger.activeSelf);
     }
 
@@ -192,7 +196,7 @@ public class MagazineAddonTests : EngineTest
         Assert.True(_chambers.All(c => !c.IsFull && c.RoundType == FireArmRoundType.RoundA));
         Assert.Equal(FireArmRoundType.RoundA, _gun.ObjectWrapper.RoundType);
         Assert.True(_gun.HasMagReleaseButton);
-        Assert.Same(addon.CustomMagazineOutAudio, _gun.AudioClipSet.MagazineOut);
+        Assert.Same(_magOut, _gun.AudioClipSet.MagazineOut);
     }
 
     [Fact]
@@ -298,6 +302,24 @@ public class MagazineAddonTests : EngineTest
         Assert.False(_gun.UsesBelts || _gun.RequiresBoltBackToSeatBelt || _gun.UsesDelinker);
         Assert.Null(_gun.BeltDD);
         Assert.Null(_gun.DelinkerSystem);
+        Assert.Same(_magIn, _gun.AudioClipSet.MagazineIn);
+    }
+
+    [Fact]
+    public void BeltPartWithoutItsOwnDelinkerLeavesTheGunsAlone()
+    {
+        ParticleSystem own = Child(_gunObject, "Delinker").AddComponent<ParticleSystem>();
+        _gun.UsesDelinker = true;
+        _gun.DelinkerSystem = own;
+        FirearmMagazineAddons addon = BeltPart(false);
+        addon.DelinkerSystemOverride = null;
+        Start(false);
+
+        Fit(addon);
+        Remove(addon);
+
+        Assert.True(_gun.UsesDelinker);
+        Assert.Same(own, _gun.DelinkerSystem);
     }
 
     [Fact]
@@ -307,6 +329,8 @@ public class MagazineAddonTests : EngineTest
         FirearmMagazineAddons second = Part("Second");
         second.OverridesTopCover = true;
         second.StartTopCoverUp = true;
+        first.OverridesMagReleaseButton = second.OverridesMagReleaseButton = true;
+        first.NewMagReleaseButtonState = second.NewMagReleaseButtonState = false;
         Start();
 
         Fit(first);
@@ -326,6 +350,7 @@ public class MagazineAddonTests : EngineTest
         Step();
         Assert.Null(Tracker);
         Assert.False(_gun.UsesTopCover);
+        Assert.True(_gun.HasMagReleaseButton);
     }
 
     [Fact]
