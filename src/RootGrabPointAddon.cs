@@ -79,9 +79,9 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                 if (EnableDebug)
                     Debug.Log("[RootGrabPointDebug] OnAttach triggered. FireArm set to: " + _firearm.gameObject.name);
 
-                // Seeded from the current state so Update reacts only to changes of hold after
-                // attach.
-                _wasHeldLastFrame = _firearm.IsHeld;
+                // Seeded as not held, so a gun already in hand when the part is fitted counts as
+                // just grabbed.
+                _wasHeldLastFrame = false;
                 _origEndInteractionIfDistant = _firearm.EndInteractionIfDistant;
 
                 // An early return leaves _firearm set, so a later detach still restores

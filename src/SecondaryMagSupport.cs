@@ -18,6 +18,7 @@ public class SecondaryMagSupport : ModularBarrelExtension
     private Transform _origSecMagMountPos;
     private Transform _origSecMagEjectPos;
     private FireArmMagazineType _origSecondaryMagazineType;
+    private FVRFireArmMagazine _retypedMagazine;
     private bool _hasCachedOriginals = false;
 
     public override void EnablePart()
@@ -56,6 +57,7 @@ public class SecondaryMagSupport : ModularBarrelExtension
         _origSecMagEjectPos = firearm.SecondaryMagazineSlots[0].MagazineEjectPos;
         if (firearm.SecondaryMagazineSlots[0].Magazine != null)
             _origSecondaryMagazineType = firearm.SecondaryMagazineSlots[0].Magazine.MagazineType;
+        _retypedMagazine = firearm.SecondaryMagazineSlots[0].Magazine;
 
         _hasCachedOriginals = true;
     }
@@ -85,12 +87,14 @@ public class SecondaryMagSupport : ModularBarrelExtension
         firearm.SecondaryMagazineSlots[0].MagazineMountPos = _origSecMagMountPos;
         firearm.SecondaryMagazineSlots[0].MagazineEjectPos = _origSecMagEjectPos;
 
-        if (firearm.SecondaryMagazineSlots[0].Magazine != null)
+        if (_retypedMagazine != null)
         {
-            // Retypes whatever magazine is seated at reset time, which may not be the one that was
-            // changed.
-            firearm.SecondaryMagazineSlots[0].Magazine.MagazineType = _origSecondaryMagazineType;
+            // Only the magazine this part retyped gets its type back.
+            _retypedMagazine.MagazineType = _origSecondaryMagazineType;
+            _retypedMagazine = null;
         }
+        // A later fit captures the originals afresh.
+        _hasCachedOriginals = false;
 
         Debug.Log("SecondaryMagSupport: Secondary magazine settings reset.");
     }

@@ -132,6 +132,12 @@ public class SpadeGripSecondaryHandle : FVRInteractiveObject, IPartFireArmRequir
 
     public override void EndInteraction(FVRViveHand hand)
     {
+        // Letting go of the handle while it alone carries the gun leaves the gun where it is, free.
+        if (_firearm != null && hand != null && _firearm.transform.parent == hand.WholeRig)
+        {
+            _firearm.transform.SetParent(null, true);
+            _firearm.RootRigidbody.isKinematic = false;
+        }
         base.EndInteraction(hand);
         if (EnableDebug)
         {

@@ -228,6 +228,21 @@ public class PartComponentTests : EngineTest
     }
 
     [Fact]
+    public void GrabPointFittedOnAHeldGunStopsTheDistanceDrop()
+    {
+        BoxCollider reference, own;
+        GrabPoint(out reference, out own);
+        Start();
+        _gun.BeginInteraction(new GameObject("Hand").AddComponent<FVRViveHand>());
+        Step();
+
+        Fit();
+        Step();
+
+        Assert.False(_gun.EndInteractionIfDistant);
+    }
+
+    [Fact]
     public void GrabColliderFollowsSphereAndCapsuleShapes()
     {
         GameObject sphereObject = Child(_part, "Sphere");
@@ -301,6 +316,33 @@ public class PartComponentTests : EngineTest
         extension.DisablePart();
         Assert.Same(mount, slot.MagazineMountPos);
         Assert.Same(eject, slot.MagazineEjectPos);
+        Assert.Equal(FireArmMagazineType.TypeA, mag.MagazineType);
+    }
+
+    [Fact]
+    public void ExtensionRestoresOnlyTheMagazineItRetyped()
+    {
+        Transform mount, eject;
+        FVRFireArmMagazine mag;
+        SecondaryMagSupport extension = Extension(out mount, out eject, out mag);
+        Start();
+        SecondaryMagazineSlot slot = _gun.SecondaryMagazineSlots[0];
+        extension.EnablePart();
+        extension.DisablePart();
+
+        FVRFireArmMagazine other = new GameObject("Other").AddComponent<FVRFireArmMagazine>();
+        other.MagazineType = FireArmMagazineType.TypeB;
+        slot.Magazine = other;
+        extension.EnablePart();
+        Assert.Equal(FireArmMagazineType.TypeC, other.MagazineType);
+        extension.DisablePart();
+        Assert.Equal(FireArmMagazineType.TypeB, other.MagazineType);
+
+        slot.Magazine = null;
+        extension.EnablePart();
+        slot.Magazine = other;
+        extension.DisablePart();
+        Assert.Equal(FireArmMagazineType.TypeB, other.MagazineType);
         Assert.Equal(FireArmMagazineType.TypeA, mag.MagazineType);
     }
 
@@ -400,5 +442,23 @@ public class PartComponentTests : EngineTest
         Object.Destroy(handle);
         Step();
         Assert.Equal(2f, _gun.RecoilProfile.VerticalRotPerShot);
+    }
+
+    [Fact]
+    public void ReleasingTheHandleAloneLeavesTheGunFree()
+    {
+        FVRViveHand gunHand, handleHand;
+        SpadeGripSecondaryHandle handle = SpadeGrip(out gunHand, out handleHand);
+        Start();
+        Fit();
+        handle.BeginInteraction(handleHand);
+        Step();
+
+        handle.EndInteraction(handleHand);
+        Step();
+
+        Assert.Null(_gunObject.transform.parent);
+        Assert.False(_gun.RootRigidbody.isKinematic);
+        Assert.Equal(new Vector3(0.5f, 1f, 0f), _gunObject.transform.position);
     }
 }
