@@ -322,16 +322,15 @@ public class PartComponentTests : EngineTest
     [Fact]
     public void ExtensionRestoresOnlyTheMagazineItRetyped()
     {
-        Transform mount, eject;
         FVRFireArmMagazine mag;
-        SecondaryMagSupport extension = Extension(out mount, out eject, out mag);
+        SecondaryMagSupport extension = Extension(out _, out _, out mag);
         Start();
-        SecondaryMagazineSlot slot = _gun.SecondaryMagazineSlots[0];
         extension.EnablePart();
         extension.DisablePart();
 
         FVRFireArmMagazine other = new GameObject("Other").AddComponent<FVRFireArmMagazine>();
         other.MagazineType = FireArmMagazineType.TypeB;
+        SecondaryMagazineSlot slot = _gun.SecondaryMagazineSlots[0];
         slot.Magazine = other;
         extension.EnablePart();
         Assert.Equal(FireArmMagazineType.TypeC, other.MagazineType);
