@@ -1,7 +1,7 @@
 // The start: does the host's part on the stand-ins and prints what each step changed. It loads
 // MultipleGroupIDPlugin as the loader does, gives ModularWorkshop a parts group and a prefab with a
-// MultipleGroupIDAttachment, seats and ejects a magazine under a MagazineLoadToggle, loads a scene and
-// steps past the plugin's 21-second window.
+// MultipleGroupIDAttachment, seats and ejects a magazine under a MagazineLoadToggle, steps past the
+// plugin's 21-second window and then loads a scene.
 using System;
 using System.Collections.Generic;
 using FistVR;

@@ -381,6 +381,8 @@ public class G36CoupledMagazine : FVRFireArmMagazine
 
             if (CurrentParent.LeftConnected == this) CurrentParent.LeftConnected = null;
             if (CurrentParent.RightConnected == this) CurrentParent.RightConnected = null;
+            if (LeftConnected == CurrentParent) LeftConnected = null;
+            if (RightConnected == CurrentParent) RightConnected = null;
 
             CurrentParent = null;
         }

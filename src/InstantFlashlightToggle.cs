@@ -91,10 +91,9 @@ public class InstantFlashlightToggle : FVRInteractiveObject
         Vector3 targetRot = _isOn ? RotationOn : RotationOff;
 
         SwitchMesh.localPosition = Vector3.MoveTowards(SwitchMesh.localPosition, targetPos, Time.deltaTime * SwitchSpeed);
-        // Euler angles are stepped component by component with no wraparound, so a target like -10
-        // against a stored 350 sweeps the long way round. The rotation speed is 100 times the
-        // position speed.
-        SwitchMesh.localEulerAngles = Vector3.MoveTowards(SwitchMesh.localEulerAngles, targetRot, Time.deltaTime * SwitchSpeed * 100f);
+        // The rotation is stepped toward the target rotation, so a target like -10 is reached the
+        // short way. The rotation speed is 100 times the position speed.
+        SwitchMesh.localRotation = Quaternion.RotateTowards(SwitchMesh.localRotation, Quaternion.Euler(targetRot), Time.deltaTime * SwitchSpeed * 100f);
     }
 
     private void ToggleState()

@@ -181,6 +181,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
             tempBarrel.IsLocked = false;
             tempBarrel.HasPlayedLockSound = false;
             tempBarrel.CatchRot = 0;
+            tempBarrel.ShotsFiredWhileLoose = 0;
         }
 
         base.OnDetach();

@@ -218,6 +218,21 @@ namespace UnityEngine
             return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
+        /// <summary>Turns <paramref name="from"/> toward <paramref name="to"/> the short way by at most <paramref name="maxDegreesDelta"/>.</summary>
+        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+        {
+            float angle = Angle(from, to);
+            if (angle <= maxDegreesDelta) return to;
+            Quaternion a = Normalize(from);
+            Quaternion b = Normalize(to);
+            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            double half = angle * 0.5 * Mathf.Deg2Rad;
+            double t = maxDegreesDelta / angle;
+            float wa = (float)(Math.Sin((1 - t) * half) / Math.Sin(half));
+            float wb = (float)(Math.Sin(t * half) / Math.Sin(half));
+            return new Quaternion(wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w);
+        }
+
         /// <summary>A rotation whose forward is <paramref name="forward"/> and whose up leans to <paramref name="upwards"/>.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {

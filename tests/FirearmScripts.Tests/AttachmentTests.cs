@@ -295,6 +295,21 @@ public class AttachmentTests : EngineTest
     }
 
     [Fact]
+    public void FlashlightSwitchReachesANegativeAngleTheShortWay()
+    {
+        LaserLightAttachment laser = Child(_gunObject, "Laser").AddComponent<LaserLightAttachment>();
+        InstantFlashlightToggle toggle = Child(laser.gameObject, "Toggle").AddComponent<InstantFlashlightToggle>();
+        toggle.SwitchMesh = Child(toggle.gameObject, "Switch").transform;
+        toggle.RotationOn = new Vector3(0f, 0f, -20f);
+        _gunObject.SetActive(true);
+        toggle.SimpleInteraction(null);
+
+        Engine.Run(0.5f, Frame);
+
+        Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 0f, -20f), toggle.SwitchMesh.localRotation));
+    }
+
+    [Fact]
     public void FlashlightWithoutLaserDoesNotToggle()
     {
         InstantFlashlightToggle toggle = Child(_gunObject, "Toggle").AddComponent<InstantFlashlightToggle>();
@@ -426,5 +441,9 @@ public class AttachmentTests : EngineTest
         Assert.NotNull(barrel.curMount);
         Shoot(gunHand);
         Assert.Null(barrel.curMount);
+
+        barrel.AttachToMount(_mount, false);
+        Shoot(gunHand);
+        Assert.NotNull(barrel.curMount);
     }
 }

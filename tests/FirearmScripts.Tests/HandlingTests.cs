@@ -164,6 +164,20 @@ public class HandlingTests : EngineTest
     }
 
     [Fact]
+    public void GrabbingACoupledMagazineOffClearsBothSidesOfTheLink()
+    {
+        FVRViveHand hand = new GameObject("Hand").AddComponent<FVRViveHand>();
+        G36CoupledMagazine a = Magazine("A", Vector3.zero);
+        G36CoupledMagazine b = Magazine("B", new Vector3(5f, 0f, 0f));
+        BringTogether(a, b, hand);
+
+        b.BeginInteraction(new GameObject("Other").AddComponent<FVRViveHand>());
+
+        Assert.Null(a.RightConnected);
+        Assert.Null(b.LeftConnected);
+    }
+
+    [Fact]
     public void CouplingIsRefusedForSlottedSeatedHeldOrTakenMagazines()
     {
         FVRViveHand hand = new GameObject("Hand").AddComponent<FVRViveHand>();
