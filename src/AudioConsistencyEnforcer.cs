@@ -31,7 +31,8 @@ public class AudioConsistencyEnforcer : MonoBehaviour
     /// </summary>
     void LateUpdate()  // Use LateUpdate to enforce audio consistency at the right time
     {
-        if (_firearm == null) return;
+        // Nothing was captured at Awake without a set, so there is nothing to enforce.
+        if (_firearm == null || BaseHandlingAudioProfile == null) return;
 
         FVRFirearmAudioSet currentProfile = _firearm.AudioClipSet;
 
@@ -40,10 +41,12 @@ public class AudioConsistencyEnforcer : MonoBehaviour
             return;  // Skip if no audio profile is assigned to the firearm
         }
 
-        // The cached reference is only updated and never compared again; the base sounds are
-        // enforced every frame whether the set changed or not.
+        // A new set may be shared by other firearms, so this firearm gets its own copy to change.
+        // The base sounds are then enforced every frame on that copy.
         if (currentProfile != _lastAudioClipSet)
         {
+            currentProfile = Instantiate(currentProfile);
+            _firearm.AudioClipSet = currentProfile;
             _lastAudioClipSet = currentProfile;  // Update the cached reference
         }
 

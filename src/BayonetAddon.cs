@@ -29,14 +29,14 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
                 // The snapshot goes into a fresh object, so later edits to the gun's MP do not
                 // reach the saved copy.
                 _origMeleeParams = new FVRPhysicalObject.MeleeParams();
-                CopyMeleeParams(_firearm.MP, _origMeleeParams);
-                CopyMeleeParams(MeleeParams, _firearm.MP);
+                CopyMeleeParams(_firearm.MP, _origMeleeParams, true);
+                CopyMeleeParams(MeleeParams, _firearm.MP, false);
             }
             else if (value == null && _firearm != null)
             {
                 if (_origMeleeParams != null)
                 {
-                    CopyMeleeParams(_origMeleeParams, _firearm.MP);
+                    CopyMeleeParams(_origMeleeParams, _firearm.MP, true);
                 }
                 _firearm = null;
             }
@@ -45,9 +45,10 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
 
     /// <summary>
     /// Copies fields and properties one by one by reflection, so the destination object keeps its
-    /// identity and only its values change.
+    /// identity and only its values change. The saved stats are copied with their nulls, so a
+    /// member the gun had unset is unset again after the bayonet is removed.
     /// </summary>
-    private void CopyMeleeParams(FVRPhysicalObject.MeleeParams source, FVRPhysicalObject.MeleeParams destination)
+    private void CopyMeleeParams(FVRPhysicalObject.MeleeParams source, FVRPhysicalObject.MeleeParams destination, bool copyNulls)
     {
         if (source == null || destination == null) return;
 
@@ -69,11 +70,11 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
                 try
                 {
                     var sourceList = (List<Transform>)field.GetValue(source);
-                    if (sourceList != null)
+                    if (sourceList != null || copyNulls)
                     {
                         // Transform lists get a new list with the same entries, so source and
                         // destination never share one list instance.
-                        var clonedList = new List<Transform>(sourceList);
+                        var clonedList = sourceList != null ? new List<Transform>(sourceList) : null;
                         field.SetValue(destination, clonedList);
                     }
                 }
@@ -88,9 +89,9 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
                 try
                 {
                     var val = field.GetValue(source);
-                    // Null source values are skipped, so the destination keeps whatever it held
-                    // for that member.
-                    if (val != null)
+                    // Null bayonet values are skipped, so the gun keeps whatever it held for that
+                    // member.
+                    if (val != null || copyNulls)
                     {
                         field.SetValue(destination, val);
                     }
@@ -119,9 +120,9 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
                     try
                     {
                         var sourceList = (List<Transform>)prop.GetValue(source, null);
-                        if (sourceList != null)
+                        if (sourceList != null || copyNulls)
                         {
-                            var clonedList = new List<Transform>(sourceList);
+                            var clonedList = sourceList != null ? new List<Transform>(sourceList) : null;
                             prop.SetValue(destination, clonedList, null);
                         }
                     }
@@ -136,7 +137,7 @@ public class BayonetAddon : MonoBehaviour, IPartFireArmRequirement
                     try
                     {
                         var val = prop.GetValue(source, null);
-                        if (val != null)
+                        if (val != null || copyNulls)
                         {
                             prop.SetValue(destination, val, null);
                         }

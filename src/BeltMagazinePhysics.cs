@@ -463,6 +463,10 @@ public class BeltMagazinePhysics : MonoBehaviour
 
     private void OnEnable()
     {
+        // Re-enabling takes back from the magazine what OnDisable restored.
+        if (_magazine != null) _magazine.HidesAllDisplayBulletsWhenGrabbed = false;
+        if (DisableNativeReloadTriggers) DisableNativeTriggers();
+
         // Re-enabling rebuilds the chain at rest, so nodes do not jump from stale positions.
         if (_chainInitialized)
         {

@@ -77,6 +77,8 @@ public class MultipleGroupIDPlugin : BaseUnityPlugin
             {
                 MultipleGroupIDAttachment attachment = attachments[i];
                 if (attachment == null || attachment.gameObject == null) continue;
+                // A copy spawned in a scene is not a prefab and goes when the scene does.
+                if (attachment.gameObject.scene.IsValid()) continue;
                 if (attachment.AdditionalGroupIDs == null || attachment.AdditionalGroupIDs.Length == 0) continue;
 
                 InjectPrefabIntoGroups(attachment.gameObject, attachment.AdditionalGroupIDs);

@@ -147,10 +147,12 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                 {
                     CapsuleCollider c = (CapsuleCollider)refCol;
                     CapsuleCollider cc = _firearm.gameObject.AddComponent<CapsuleCollider>();
-                    // Radius uses x and z and height uses y. For example, radius 0.04 with scale
-                    // (2, 1, 3) gives 0.12, and height 0.3 with y scale 2 gives 0.6.
-                    cc.radius = c.radius * Mathf.Max(c.transform.lossyScale.x, c.transform.lossyScale.z);
-                    cc.height = c.height * c.transform.lossyScale.y;
+                    // Height uses the scale along the capsule's direction and radius the larger of
+                    // the other two. For example, along y, radius 0.04 with scale (2, 1, 3) gives
+                    // 0.12, and height 0.3 with y scale 2 gives 0.6.
+                    Vector3 scale = c.transform.lossyScale;
+                    cc.radius = c.radius * Mathf.Max(scale[(c.direction + 1) % 3], scale[(c.direction + 2) % 3]);
+                    cc.height = c.height * scale[c.direction];
                     cc.direction = c.direction;
                     _addedCollider = cc;
                 }

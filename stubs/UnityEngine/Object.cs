@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's object model: Object (names, instance IDs, Instantiate, Destroy and
 // the "destroyed equals null" rule), GameObject, Component, Behaviour, MonoBehaviour (coroutines),
-// ScriptableObject and Resources. Written from how the project's code uses them.
+// ScriptableObject and Resources. Written from how the project's code uses them. A new GameObject
+// stands outside every scene, as a loaded prefab does; Instantiate puts its copy in the active scene.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -128,6 +129,9 @@ namespace UnityEngine
 
         public string tag = "Untagged";
         public int layer;
+        internal UnityEngine.SceneManagement.Scene m_scene;
+
+        public UnityEngine.SceneManagement.Scene scene { get { return m_scene; } }
 
         public GameObject(string name)
         {
@@ -353,6 +357,14 @@ namespace UnityEngine
     {
         public static Object Clone(Object original, Transform parent, bool setPose, Vector3 position, Quaternion rotation)
         {
+            if (original is ScriptableObject)
+            {
+                // An asset is copied field by field; the copy is a new asset of the same type.
+                Object asset = (Object)Activator.CreateInstance(original.GetType(), true);
+                CopyFields(original, asset, new Dictionary<Object, Object>(new ReferenceComparer()));
+                asset.name = original.name + "(Clone)";
+                return asset;
+            }
             GameObject source = original is Component ? ((Component)original).gameObject : original as GameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(new ReferenceComparer());
             GameObject root = CopyHierarchy(source, map);
@@ -374,6 +386,7 @@ namespace UnityEngine
         private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
             GameObject copy = new GameObject(source.name);
+            copy.m_scene = UnityEngine.SceneManagement.SceneManager.ActiveScene;
             copy.SetActive(false);
             copy.tag = source.tag;
             copy.layer = source.layer;

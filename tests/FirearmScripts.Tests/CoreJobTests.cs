@@ -84,13 +84,17 @@ public class CoreJobTests : EngineTest
     {
         GameObject stock = PartPrefab("Stock");
         GameObject grip = PartPrefab("Grip", "A", "B", "");
+        GameObject sling = Root("SlingPrefab");
+        sling.AddComponent<MultipleGroupIDAttachment>().AdditionalGroupIDs = new[] { "B" };
+        Object.Instantiate(sling);
         StartManager(Group("A", stock));
 
         LoadPlugin();
 
         Assert.Equal(new[] { stock, grip }, Groups["A"].ModularPrefabs);
         Assert.Equal("B", Groups["B"].DisplayName);
-        Assert.Equal(new[] { grip }, Groups["B"].ModularPrefabs);
+        // The copy spawned in the scene is not a prefab and is not registered.
+        Assert.Equal(new[] { grip, sling }, Groups["B"].ModularPrefabs);
         Assert.Equal(2, Groups.Count);
     }
 

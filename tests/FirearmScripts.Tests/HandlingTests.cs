@@ -33,13 +33,18 @@ public class HandlingTests : EngineTest
         first.BoltRelease = new AudioEvent();
 
         FVRFirearmAudioSet second = AudioSet();
-        AudioEvent magIn = second.MagazineIn, magOut = second.MagazineOut;
+        AudioEvent[] shared = HandlingFields().Select(f => (AudioEvent)f.GetValue(second)).ToArray();
         gun.AudioClipSet = second;
         Step();
 
-        Assert.Equal(captured, HandlingFields().Select(f => (AudioEvent)f.GetValue(second)));
-        Assert.Same(magIn, second.MagazineIn);
-        Assert.Same(magOut, second.MagazineOut);
+        FVRFirearmAudioSet own = gun.AudioClipSet;
+        Assert.Equal(captured, HandlingFields().Select(f => (AudioEvent)f.GetValue(own)));
+        Assert.Same(second.MagazineIn, own.MagazineIn);
+        Assert.Same(second.MagazineOut, own.MagazineOut);
+        // The set handed in may be shared by other firearms and keeps its own sounds.
+        Assert.Equal(shared, HandlingFields().Select(f => (AudioEvent)f.GetValue(second)));
+        Step();
+        Assert.Same(own, gun.AudioClipSet);
     }
 
     [Fact]

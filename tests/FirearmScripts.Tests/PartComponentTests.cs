@@ -80,6 +80,15 @@ public class PartComponentTests : EngineTest
         Assert.Equal(2f, _gun.MP.DamageMultiplier);
         Assert.Equal(new[] { gunPoint }, _gun.MP.StabPoints);
         Assert.Same(_gun, _gun.MP.Owner);
+
+        // A member the gun had unset is unset again after removal.
+        Remove();
+        _gun.MP.StabPoints = null;
+        bayonet.MeleeParams.StabPoints = new List<Transform> { gunPoint };
+        Fit();
+        Assert.Equal(new[] { gunPoint }, _gun.MP.StabPoints);
+        Remove();
+        Assert.Null(_gun.MP.StabPoints);
     }
 
     [Fact]
@@ -264,8 +273,8 @@ public class PartComponentTests : EngineTest
         addon.ColliderReference = capsuleObject;
         Fit();
         CapsuleCollider added = _gunObject.GetComponent<CapsuleCollider>();
-        Assert.Equal(0.12f, added.radius, 4);
-        Assert.Equal(0.6f, added.height, 4);
+        Assert.Equal(0.08f, added.radius, 4);
+        Assert.Equal(0.9f, added.height, 4);
         Assert.Equal(2, added.direction);
     }
 

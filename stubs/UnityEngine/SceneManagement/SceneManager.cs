@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's scene manager: loading a scene raises sceneLoaded.
+// Stand-in for the Unity engine's scene manager: loading a scene makes it the active scene and
+// raises sceneLoaded.
 using UnityEngine.Events;
 
 namespace UnityEngine.Events
@@ -17,17 +18,24 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name;
+
+        /// <summary>False for an object outside every scene, as a prefab asset is.</summary>
+        public bool IsValid() { return name != null; }
     }
 
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        internal static void ResetState() { sceneLoaded = null; }
+        /// <summary>The scene Instantiate puts its copies in; the last one loaded.</summary>
+        internal static Scene ActiveScene = new Scene { name = "" };
+
+        internal static void ResetState() { sceneLoaded = null; ActiveScene = new Scene { name = "" }; }
 
         public static void LoadScene(string sceneName)
         {
-            if (sceneLoaded != null) sceneLoaded(new Scene { name = sceneName }, LoadSceneMode.Single);
+            ActiveScene = new Scene { name = sceneName };
+            if (sceneLoaded != null) sceneLoaded(ActiveScene, LoadSceneMode.Single);
         }
     }
 }
