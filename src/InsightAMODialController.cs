@@ -143,11 +143,11 @@ public class InsightAMODialController : FVRInteractiveObject
             Vector3 lastRight = Vector3.ProjectOnPlane(this.lastHandRight, rotationAxis);
 
             // Signed angle in degrees from the previous hand direction to the current one around
-            // the axis; 57.29578 is 180 divided by pi.
+            // the axis.
             float delta = Mathf.Atan2(
                 Vector3.Dot(rotationAxis, Vector3.Cross(handRight, lastRight)),
                 Vector3.Dot(handRight, lastRight)
-            ) * 57.29578f;
+            ) * Mathf.Rad2Deg;
 
             // A negative magnitude reverses the turn direction; its absolute value stays the step
             // size.

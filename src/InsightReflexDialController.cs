@@ -120,10 +120,9 @@ public class InsightReflexDialController : FVRInteractiveObject
             // weapon is carried.
             Vector3 lastRight = Vector3.ProjectOnPlane(lastHandRight, axis);
 
-            // Signed angle between the two projected vectors about the axis, converted to degrees
-            // with 57.29578 (180/pi). Its sign is positive when the hand turns against the
-            // cross-product direction.
-            float angle = Mathf.Atan2(Vector3.Dot(axis, Vector3.Cross(currentRight, lastRight)), Vector3.Dot(currentRight, lastRight)) * 57.29578f;
+            // Signed angle between the two projected vectors about the axis, converted to degrees.
+            // Its sign is positive when the hand turns against the cross-product direction.
+            float angle = Mathf.Atan2(Vector3.Dot(axis, Vector3.Cross(currentRight, lastRight)), Vector3.Dot(currentRight, lastRight)) * Mathf.Rad2Deg;
 
             if (RotationMagnitudePerOption < 0f)
             {

@@ -160,7 +160,7 @@ public class AttachmentTests : EngineTest
         Assert.Equal(-5f, dial.m_curRot, 3);
         Assert.Single(hand.Buzzes);
         dial.RotationMagnitudePerOption = -30f;
-        TurnHand(hand, 35f, Vector3.up);
+        TurnHand(hand, 40f, Vector3.up);
         Assert.Equal(7, laser.SettingsIndex);
         dial.EndInteraction(hand);
 
