@@ -1166,7 +1166,7 @@ public class BeltMagazinePhysics : MonoBehaviour
                         // Collider.ClosestPoint only supports primitive and convex mesh colliders;
                         // any other collider falls back to its axis-aligned bounds, which is a
                         // coarser push-out.
-                        if (hitCol is BoxCollider || hitCol is SphereCollider || hitCol is CapsuleCollider || (hitCol is MeshCollider && ((MeshCollider)hitCol).convex))
+                        if (hitCol is BoxCollider || hitCol is SphereCollider || hitCol is CapsuleCollider || (hitCol is MeshCollider meshCol && meshCol.convex))
                         {
                             closest = hitCol.ClosestPoint(_positions[i]);
                         }

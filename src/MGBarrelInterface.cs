@@ -283,7 +283,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
             if (Attachment != null && Attachment.curMount != null)
             {
                 FVRFireArmAttachmentMount root = Attachment.curMount.GetRootMount();
-                Transform muzzle = (root != null && root.MyObject is FVRFireArm) ? ((FVRFireArm)root.MyObject).MuzzlePos : null;
+                Transform muzzle = (root != null && root.MyObject is FVRFireArm rootFirearm) ? rootFirearm.MuzzlePos : null;
 
                 if (muzzle != null)
                 {

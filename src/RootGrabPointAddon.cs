@@ -124,9 +124,8 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                 if (EnableDebug)
                     Debug.Log("[RootGrabPointDebug] Adding new collider component directly to root firearm: " + _firearm.gameObject.name);
 
-                if (refCol is BoxCollider)
+                if (refCol is BoxCollider b)
                 {
-                    BoxCollider b = (BoxCollider)refCol;
                     BoxCollider bc = _firearm.gameObject.AddComponent<BoxCollider>();
                     // Bakes the reference's world scale into the size. For example, size (0.1,
                     // 0.2, 0.3) with lossyScale (2, 2, 1) gives (0.2, 0.4, 0.3). Later scale
@@ -134,18 +133,16 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                     bc.size = Vector3.Scale(b.size, b.transform.lossyScale);
                     _addedCollider = bc;
                 }
-                else if (refCol is SphereCollider)
+                else if (refCol is SphereCollider s)
                 {
-                    SphereCollider s = (SphereCollider)refCol;
                     SphereCollider sc = _firearm.gameObject.AddComponent<SphereCollider>();
                     // A sphere cannot scale per axis, so the largest axis is used. For example,
                     // radius 0.05 with scale (1, 3, 2) gives 0.15.
                     sc.radius = s.radius * Mathf.Max(s.transform.lossyScale.x, s.transform.lossyScale.y, s.transform.lossyScale.z);
                     _addedCollider = sc;
                 }
-                else if (refCol is CapsuleCollider)
+                else if (refCol is CapsuleCollider c)
                 {
-                    CapsuleCollider c = (CapsuleCollider)refCol;
                     CapsuleCollider cc = _firearm.gameObject.AddComponent<CapsuleCollider>();
                     // Height uses the scale along the capsule's direction and radius the larger of
                     // the other two. For example, along y, radius 0.04 with scale (2, 1, 3) gives
@@ -324,32 +321,32 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
         Vector3 worldCenter = Vector3.zero;
         // Only these three types reach this point, because the added collider is built only for
         // them.
-        if (refCol is BoxCollider)
+        if (refCol is BoxCollider refBox)
         {
-            worldCenter = refCol.transform.TransformPoint(((BoxCollider)refCol).center);
+            worldCenter = refCol.transform.TransformPoint(refBox.center);
         }
-        else if (refCol is SphereCollider)
+        else if (refCol is SphereCollider refSphere)
         {
-            worldCenter = refCol.transform.TransformPoint(((SphereCollider)refCol).center);
+            worldCenter = refCol.transform.TransformPoint(refSphere.center);
         }
-        else if (refCol is CapsuleCollider)
+        else if (refCol is CapsuleCollider refCapsule)
         {
-            worldCenter = refCol.transform.TransformPoint(((CapsuleCollider)refCol).center);
+            worldCenter = refCol.transform.TransformPoint(refCapsule.center);
         }
 
         // Convert world center offset into root receiver local space and update added collider
         Vector3 localPos = _firearm.transform.InverseTransformPoint(worldCenter);
-        if (_addedCollider is BoxCollider)
+        if (_addedCollider is BoxCollider addedBox)
         {
-            ((BoxCollider)_addedCollider).center = localPos;
+            addedBox.center = localPos;
         }
-        else if (_addedCollider is SphereCollider)
+        else if (_addedCollider is SphereCollider addedSphere)
         {
-            ((SphereCollider)_addedCollider).center = localPos;
+            addedSphere.center = localPos;
         }
-        else if (_addedCollider is CapsuleCollider)
+        else if (_addedCollider is CapsuleCollider addedCapsule)
         {
-            ((CapsuleCollider)_addedCollider).center = localPos;
+            addedCapsule.center = localPos;
         }
     }
 }
