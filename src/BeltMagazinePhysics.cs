@@ -710,21 +710,19 @@ public class BeltMagazinePhysics : MonoBehaviour
             _isBeingDestroyed = true;
             enabled = false;
 
-            FVRFireArm cachedGun = gun;
-
             if (VisualBeltContainer != null)
             {
                 VisualBeltContainer.gameObject.SetActive(false);
             }
 
-            if (cachedGun.BeltDD != null)
+            if (gun.BeltDD != null)
             {
-                cachedGun.BeltDD.PullPushBelt(_magazine, 0);
-                cachedGun.ConnectedToBox = false;
-                cachedGun.HasBelt = false;
+                gun.BeltDD.PullPushBelt(_magazine, 0);
+                gun.ConnectedToBox = false;
+                gun.HasBelt = false;
             }
 
-            SetGunProxyRenderersEnabled(true, cachedGun);
+            SetGunProxyRenderersEnabled(true, gun);
 
             _magazine.ForceBreakInteraction();
 
@@ -733,7 +731,7 @@ public class BeltMagazinePhysics : MonoBehaviour
                 _magazine.ClearQuickbeltState();
             }
 
-            cachedGun.EjectMag(true);
+            gun.EjectMag(true);
             Destroy(gameObject);
             return;
         }
@@ -835,20 +833,18 @@ public class BeltMagazinePhysics : MonoBehaviour
                     FVRViveHand hand = isBeltTriggerHeld ? _magazine.BeltGrabTrigger.m_hand : _magazine.m_hand;
                     if (hand != null)
                     {
-                        FVRFireArm cachedGun = gun;
-
                         _magazine.HidesAllDisplayBulletsWhenGrabbed = false;
                         _magazine.IsBeltBox = _originalIsBeltBox;
                         _magazine.CanBeTornOut = _originalCanBeTornOut;
 
-                        if (cachedGun.BeltDD != null)
+                        if (gun.BeltDD != null)
                         {
-                            cachedGun.BeltDD.PullPushBelt(_magazine, 0);
-                            cachedGun.ConnectedToBox = false;
-                            cachedGun.HasBelt = false;
+                            gun.BeltDD.PullPushBelt(_magazine, 0);
+                            gun.ConnectedToBox = false;
+                            gun.HasBelt = false;
                         }
-                        SetGunProxyRenderersEnabled(true, cachedGun);
-                        cachedGun.EjectMag(false);
+                        SetGunProxyRenderersEnabled(true, gun);
+                        gun.EjectMag(false);
 
                         if (_magazine.BeltGrabTrigger != null)
                         {

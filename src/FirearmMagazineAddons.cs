@@ -729,7 +729,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
 
                 // Pre-compute evenly-spaced natural world-space points for correct inter-round angle calculation
                 // Vanilla Populate() expects localAimingPosList[i - 1] to be the PREDECESSOR round, not the successor
-                Vector3 prevWorldPos = P0;
                 for (int i = 0; i < chainSegments; i++)
                 {
                     // t runs from 0 to 1 inclusive across chainSegments points. proxyCount is at
@@ -765,8 +764,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                     _mainFireArm.BeltDD.Chain_In.localRotList[i] = localChainRot;
                     _mainFireArm.BeltDD.Chain_Out.localPosList[i] = localChainPos;
                     _mainFireArm.BeltDD.Chain_Out.localRotList[i] = localChainRot;
-
-                    prevWorldPos = currentPoint;
                 }
             }
         }
@@ -1098,7 +1095,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
             int calculatedCount = Mathf.CeilToInt(arcLength / spacing);
 
             // 3. Draw shape or placeholder vertex at every calculated interpolationpoint
-            Vector3 prevWorldPos = P0;
             for (int i = 0; i < calculatedCount; i++)
             {
                 // A single proxy sits at t = 0, which avoids dividing by zero. Unlike the runtime
@@ -1132,8 +1128,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                     // 0.012 m radius.
                     Gizmos.DrawSphere(pos, 0.012f);
                 }
-
-                prevWorldPos = pos;
             }
         }
     }

@@ -231,8 +231,7 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                                     list.Add(currentColliders[i]);
                                 }
                             }
-                            Collider[] finalCollection = list.ToArray();
-                            colFieldInfo.SetValue(_firearm, finalCollection);
+                            colFieldInfo.SetValue(_firearm, list.ToArray());
                         }
                     }
 
@@ -302,8 +301,7 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                 if (EnableDebug)
                 {
                     string handName = _firearm.m_hand != null ? _firearm.m_hand.gameObject.name : "Unknown Hand";
-                    string logMsg = string.Format("[RootGrabPointDebug] GRAB EVENT DETECTED: Weapon successfully held by {0}", handName);
-                    Debug.Log(logMsg);
+                    Debug.Log(string.Format("[RootGrabPointDebug] GRAB EVENT DETECTED: Weapon successfully held by {0}", handName));
                 }
             }
             else

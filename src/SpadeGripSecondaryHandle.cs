@@ -212,9 +212,8 @@ public class SpadeGripSecondaryHandle : FVRInteractiveObject, IPartFireArmRequir
         // Logs only when the value moves more than 0.05 from the last logged value.
         if (EnableDebug && Mathf.Abs(combined - _lastTriggerVal) > 0.05f)
         {
-            string logStr = string.Format("[SpadeGripDebug] Trigger Delta. Primary: {0}, Secondary: {1}, Active (Injected): {2}",
-                triggerFloat.ToString("F2"), offHandTrigger.ToString("F2"), combined.ToString("F2"));
-            Debug.Log(logStr);
+            Debug.Log(string.Format("[SpadeGripDebug] Trigger Delta. Primary: {0}, Secondary: {1}, Active (Injected): {2}",
+                triggerFloat.ToString("F2"), offHandTrigger.ToString("F2"), combined.ToString("F2")));
             _lastTriggerVal = combined;
         }
 
