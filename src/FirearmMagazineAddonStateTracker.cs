@@ -62,57 +62,57 @@ public class FirearmMagazineAddonStateTracker : MonoBehaviour
     /// Should run once, before any addon writes to the firearm; calling it after a change caches
     /// the changed values as the originals.
     /// </summary>
-    public void CacheReceiverOriginalStates(FVRFireArm value)
+    public void CacheReceiverOriginalStates(FVRFireArm firearm)
         {
-            this.OriginalUsesMagazines = value.UsesMagazines;
-            this.OriginalMagazineType = value.MagazineType;
-            this.OriginalMagazineMountPos = value.MagazineMountPos;
-            this.OriginalMagazineEjectPos = value.MagazineEjectPos;
-            this.OriginalUsesClips = value.UsesClips;
-            this.OriginalClipType = value.ClipType;
-            this.OriginalClipMountPos = value.ClipMountPos;
-            this.OriginalClipEjectPos = value.ClipEjectPos;
-            this.OriginalClipTrigger = value.ClipTrigger;
-            this.OriginalUsesTopCover = value.UsesTopCover;
-            this.OriginalIsTopCoverUp = value.IsTopCoverUp;
-            this.OriginalRoundType = value.RoundType;
-            this.OriginalUsesBelts = value.UsesBelts;
-            this.OriginalBeltDD = value.BeltDD;
-            this.OriginalBeltBoxMountPos = value.BeltBoxMountPos;
-            this.OriginalBeltBoxEjectPos = value.BeltBoxEjectPos;
-            this.OriginalRequiresBoltBack = value.RequiresBoltBackToSeatBelt;
+            this.OriginalUsesMagazines = firearm.UsesMagazines;
+            this.OriginalMagazineType = firearm.MagazineType;
+            this.OriginalMagazineMountPos = firearm.MagazineMountPos;
+            this.OriginalMagazineEjectPos = firearm.MagazineEjectPos;
+            this.OriginalUsesClips = firearm.UsesClips;
+            this.OriginalClipType = firearm.ClipType;
+            this.OriginalClipMountPos = firearm.ClipMountPos;
+            this.OriginalClipEjectPos = firearm.ClipEjectPos;
+            this.OriginalClipTrigger = firearm.ClipTrigger;
+            this.OriginalUsesTopCover = firearm.UsesTopCover;
+            this.OriginalIsTopCoverUp = firearm.IsTopCoverUp;
+            this.OriginalRoundType = firearm.RoundType;
+            this.OriginalUsesBelts = firearm.UsesBelts;
+            this.OriginalBeltDD = firearm.BeltDD;
+            this.OriginalBeltBoxMountPos = firearm.BeltBoxMountPos;
+            this.OriginalBeltBoxEjectPos = firearm.BeltBoxEjectPos;
+            this.OriginalRequiresBoltBack = firearm.RequiresBoltBackToSeatBelt;
             
             // Without an audio clip set the two audio fields keep their previous values, which are
             // null on a fresh tracker.
-            if (value.AudioClipSet != null)
+            if (firearm.AudioClipSet != null)
             {
-                this.OriginalMagazineInAudio = value.AudioClipSet.MagazineIn;
-                this.OriginalMagazineOutAudio = value.AudioClipSet.MagazineOut;
+                this.OriginalMagazineInAudio = firearm.AudioClipSet.MagazineIn;
+                this.OriginalMagazineOutAudio = firearm.AudioClipSet.MagazineOut;
             }
             
             // Keeps a reference to the built-in magazine seated at cache time, or null if none was.
-            this.OriginalReceiverMagazine = value.Magazine != null && value.Magazine.IsIntegrated ? value.Magazine : null;
+            this.OriginalReceiverMagazine = firearm.Magazine != null && firearm.Magazine.IsIntegrated ? firearm.Magazine : null;
 
             // The release button and delinker originals, for the receiver types that have them.
-            if (value is ClosedBoltWeapon a)
+            if (firearm is ClosedBoltWeapon closedBolt)
             {
-                this.OrigMagReleaseState = a.HasMagReleaseButton;
-                this.OrigUsesDelinker = a.UsesDelinker;
-                this.OrigDelinkerSystem = a.DelinkerSystem;
+                this.OrigMagReleaseState = closedBolt.HasMagReleaseButton;
+                this.OrigUsesDelinker = closedBolt.UsesDelinker;
+                this.OrigDelinkerSystem = closedBolt.DelinkerSystem;
             }
-            else if (value is OpenBoltReceiver b)
+            else if (firearm is OpenBoltReceiver openBolt)
             {
-                this.OrigMagReleaseState = b.HasMagReleaseButton;
-                this.OrigUsesDelinker = b.UsesDelinker;
-                this.OrigDelinkerSystem = b.DelinkerSystem;
+                this.OrigMagReleaseState = openBolt.HasMagReleaseButton;
+                this.OrigUsesDelinker = openBolt.UsesDelinker;
+                this.OrigDelinkerSystem = openBolt.DelinkerSystem;
             }
-            else if (value is Handgun c)
+            else if (firearm is Handgun handgun)
             {
-                this.OrigMagReleaseState = c.HasMagReleaseButton;
+                this.OrigMagReleaseState = handgun.HasMagReleaseButton;
             }
-            else if (value is BoltActionRifle d)
+            else if (firearm is BoltActionRifle boltAction)
             {
-                this.OrigMagReleaseState = d.HasMagEjectionButton;
+                this.OrigMagReleaseState = boltAction.HasMagEjectionButton;
             }
         }
 }

@@ -975,23 +975,23 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     {
         // Only these four receiver types have a release button setting. For any other type nothing
         // is changed. The tracker stored the original when it was created.
-        if (firearm is ClosedBoltWeapon a)
+        if (firearm is ClosedBoltWeapon closedBolt)
         {
-            a.HasMagReleaseButton = enableButton;
+            closedBolt.HasMagReleaseButton = enableButton;
         }
-        else if (firearm is OpenBoltReceiver b)
+        else if (firearm is OpenBoltReceiver openBolt)
         {
-            b.HasMagReleaseButton = enableButton;
+            openBolt.HasMagReleaseButton = enableButton;
         }
-        else if (firearm is Handgun c)
+        else if (firearm is Handgun handgun)
         {
-            c.HasMagReleaseButton = enableButton;
+            handgun.HasMagReleaseButton = enableButton;
         }
-        else if (firearm is BoltActionRifle d)
+        else if (firearm is BoltActionRifle boltAction)
         {
             // Bolt-action rifles use a differently named flag, HasMagEjectionButton, for the same
             // purpose.
-            d.HasMagEjectionButton = enableButton;
+            boltAction.HasMagEjectionButton = enableButton;
         }
     }
 
@@ -1000,21 +1000,21 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     /// </summary>
     private void RestoreMagReleaseButton(FVRFireArm firearm, FirearmMagazineAddonStateTracker tracker)
     {
-        if (firearm is ClosedBoltWeapon a)
+        if (firearm is ClosedBoltWeapon closedBolt)
         {
-            a.HasMagReleaseButton = tracker.OrigMagReleaseState;
+            closedBolt.HasMagReleaseButton = tracker.OrigMagReleaseState;
         }
-        else if (firearm is OpenBoltReceiver b)
+        else if (firearm is OpenBoltReceiver openBolt)
         {
-            b.HasMagReleaseButton = tracker.OrigMagReleaseState;
+            openBolt.HasMagReleaseButton = tracker.OrigMagReleaseState;
         }
-        else if (firearm is Handgun c)
+        else if (firearm is Handgun handgun)
         {
-            c.HasMagReleaseButton = tracker.OrigMagReleaseState;
+            handgun.HasMagReleaseButton = tracker.OrigMagReleaseState;
         }
-        else if (firearm is BoltActionRifle d)
+        else if (firearm is BoltActionRifle boltAction)
         {
-            d.HasMagEjectionButton = tracker.OrigMagReleaseState;
+            boltAction.HasMagEjectionButton = tracker.OrigMagReleaseState;
         }
     }
 
@@ -1023,31 +1023,31 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     {
         // Only closed-bolt and open-bolt receivers have a delinker. For other types nothing is
         // changed. The tracker stored the originals when it was created.
-        if (firearm is ClosedBoltWeapon a)
+        if (firearm is ClosedBoltWeapon closedBolt)
         {
-            a.UsesDelinker = enableDelinker;
+            closedBolt.UsesDelinker = enableDelinker;
             // Without a custom system, the receiver keeps its own particle system even though
             // UsesDelinker is changed.
-            if (customSystem != null) a.DelinkerSystem = customSystem; // Replaces the firearm's own delinker particle system
+            if (customSystem != null) closedBolt.DelinkerSystem = customSystem; // Replaces the firearm's own delinker particle system
         }
-        else if (firearm is OpenBoltReceiver b)
+        else if (firearm is OpenBoltReceiver openBolt)
         {
-            b.UsesDelinker = enableDelinker;
-            if (customSystem != null) b.DelinkerSystem = customSystem;
+            openBolt.UsesDelinker = enableDelinker;
+            if (customSystem != null) openBolt.DelinkerSystem = customSystem;
         }
     }
 
     private void RestoreDelinker(FVRFireArm firearm, FirearmMagazineAddonStateTracker tracker)
     {
-        if (firearm is ClosedBoltWeapon a)
+        if (firearm is ClosedBoltWeapon closedBolt)
         {
-            a.UsesDelinker = tracker.OrigUsesDelinker;
-            a.DelinkerSystem = tracker.OrigDelinkerSystem;
+            closedBolt.UsesDelinker = tracker.OrigUsesDelinker;
+            closedBolt.DelinkerSystem = tracker.OrigDelinkerSystem;
         }
-        else if (firearm is OpenBoltReceiver b)
+        else if (firearm is OpenBoltReceiver openBolt)
         {
-            b.UsesDelinker = tracker.OrigUsesDelinker;
-            b.DelinkerSystem = tracker.OrigDelinkerSystem;
+            openBolt.UsesDelinker = tracker.OrigUsesDelinker;
+            openBolt.DelinkerSystem = tracker.OrigDelinkerSystem;
         }
     }
 

@@ -7,7 +7,7 @@ using UnityEngine;
 /// </summary>
 public class MGBarrelInterface : MuzzleDeviceInterface
 {
-    private MGBarrel tempBarrel;
+    private MGBarrel barrel;
     public AudioClip AudClipUnlock;
     public AudioSource AudSourceUnlock;
 
@@ -18,8 +18,8 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     private const float lockThreshold = 2f;
     private const float unlockThreshold = 2f;
 
-    private Vector3 lastHandForward = Vector3.zero;
-    private Vector3 lastMountForward = Vector3.zero;
+    private Vector3 lastHandUp = Vector3.zero;
+    private Vector3 lastMountUp = Vector3.zero;
 
     private float lockCooldownTime = 0f;
     private float lockCooldownTimer = 0f;
@@ -46,7 +46,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     public override void Awake()
     {
         base.Awake();
-        tempBarrel = Attachment as MGBarrel;
+        barrel = Attachment as MGBarrel;
     }
 
     // Called when the attachment is attached
@@ -54,7 +54,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     {
         base.OnAttach();
 
-        tempBarrel = Attachment as MGBarrel;
+        barrel = Attachment as MGBarrel;
 
         if (Attachment != null)
         {
@@ -62,15 +62,15 @@ public class MGBarrelInterface : MuzzleDeviceInterface
             // LockedLocalPosition is applied as an offset from here.
             mountedLocalPosition = Attachment.transform.localPosition;
             mountedLocalPositionRecorded = true;
-            Attachment.transform.localEulerAngles = new Vector3(0, 0, tempBarrel != null ? tempBarrel.CatchRot : 0);
+            Attachment.transform.localEulerAngles = new Vector3(0, 0, barrel != null ? barrel.CatchRot : 0);
         }
 
         if (m_hand != null && IsHeld && Attachment != null && Attachment.curMount != null)
         {
             SetSnapping(true);
 
-            lastHandForward = m_hand.Input.Up;
-            lastMountForward = Attachment.curMount.transform.up;
+            lastHandUp = m_hand.Input.Up;
+            lastMountUp = Attachment.curMount.transform.up;
 
             lockCooldownTimer = 0f;
             lockedGraceTimer = 0f;
@@ -84,26 +84,26 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     // Attempts to lock attachment onto mount
     private void TryLockImmediateOnAttach()
     {
-        if (tempBarrel == null || Attachment == null || Attachment.curMount == null)
+        if (barrel == null || Attachment == null || Attachment.curMount == null)
             return;
 
-        float target = tempBarrel.LockAngle;
+        float target = barrel.LockAngle;
         float totalThreshold = lockThreshold + LockSnapBuffer;
 
-        if (!tempBarrel.IsLocked)
+        if (!barrel.IsLocked)
         {
             // CatchRot is clamped between 0 and LockAngle, so the sign of LockAngle decides which
             // side the threshold band lies on.
             if (target >= 0f)
             {
-                if (tempBarrel.CatchRot >= target - totalThreshold)
+                if (barrel.CatchRot >= target - totalThreshold)
                 {
                     DoLock(target);
                 }
             }
             else
             {
-                if (tempBarrel.CatchRot <= target + totalThreshold)
+                if (barrel.CatchRot <= target + totalThreshold)
                 {
                     DoLock(target);
                 }
@@ -113,8 +113,8 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     // Locks barrel onto mount, sets locked position and sounds
     private void DoLock(float target)
     {
-        tempBarrel.CatchRot = target;
-        tempBarrel.IsLocked = true;
+        barrel.CatchRot = target;
+        barrel.IsLocked = true;
 
         // For LockedPreventDetachTime seconds after a lock, twisting and unlocking are paused.
         // This stops the twist that locked it from undoing it at once.
@@ -123,21 +123,21 @@ public class MGBarrelInterface : MuzzleDeviceInterface
 
         if (mountedLocalPositionRecorded)
         {
-            Attachment.transform.localPosition = mountedLocalPosition + tempBarrel.LockedLocalPosition;
+            Attachment.transform.localPosition = mountedLocalPosition + barrel.LockedLocalPosition;
         }
         else
         {
-            Attachment.transform.localPosition = Attachment.transform.localPosition + tempBarrel.LockedLocalPosition;
+            Attachment.transform.localPosition = Attachment.transform.localPosition + barrel.LockedLocalPosition;
         }
 
         Attachment.transform.localEulerAngles = new Vector3(0, 0, target);
 
         // HasPlayedLockSound lives on the barrel and is cleared on unlock and detach, so the sound
         // plays once per lock.
-        if (!tempBarrel.HasPlayedLockSound && tempBarrel.AudSourceLock != null && tempBarrel.AudClipLock != null)
+        if (!barrel.HasPlayedLockSound && barrel.AudSourceLock != null && barrel.AudClipLock != null)
         {
-            tempBarrel.AudSourceLock.PlayOneShot(tempBarrel.AudClipLock);
-            tempBarrel.HasPlayedLockSound = true;
+            barrel.AudSourceLock.PlayOneShot(barrel.AudClipLock);
+            barrel.HasPlayedLockSound = true;
         }
 
         canBePulledTimer = 0f;
@@ -147,10 +147,10 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     // Unlocks barrel from mount
     private void DoUnlock()
     {
-        tempBarrel.IsLocked = false;
-        tempBarrel.HasPlayedLockSound = false;
+        barrel.IsLocked = false;
+        barrel.HasPlayedLockSound = false;
 
-        tempBarrel.CatchRot = 0f;
+        barrel.CatchRot = 0f;
         Attachment.transform.localEulerAngles = new Vector3(0, 0, 0);
 
         if (mountedLocalPositionRecorded)
@@ -171,17 +171,17 @@ public class MGBarrelInterface : MuzzleDeviceInterface
 
     public override void OnDetach()
     {
-        if (tempBarrel != null && mountedLocalPositionRecorded && Attachment != null)
+        if (barrel != null && mountedLocalPositionRecorded && Attachment != null)
         {
             Attachment.transform.localPosition = mountedLocalPosition;
         }
 
-        if (tempBarrel != null)
+        if (barrel != null)
         {
-            tempBarrel.IsLocked = false;
-            tempBarrel.HasPlayedLockSound = false;
-            tempBarrel.CatchRot = 0;
-            tempBarrel.ShotsFiredWhileLoose = 0;
+            barrel.IsLocked = false;
+            barrel.HasPlayedLockSound = false;
+            barrel.CatchRot = 0;
+            barrel.ShotsFiredWhileLoose = 0;
         }
 
         base.OnDetach();
@@ -197,8 +197,8 @@ public class MGBarrelInterface : MuzzleDeviceInterface
 
         // Twist deltas are measured from the pose at grab. ignoreDetachTimer keeps the grab itself
         // from counting as a pull-off.
-        lastHandForward = m_hand.Input.Up;
-        lastMountForward = Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : Vector3.up;
+        lastHandUp = m_hand.Input.Up;
+        lastMountUp = Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : Vector3.up;
 
         lockCooldownTimer = 0f;
         lockedGraceTimer = 0f;
@@ -238,28 +238,28 @@ public class MGBarrelInterface : MuzzleDeviceInterface
 
         UpdateSnappingBasedOnDistance();
 
-        if (IsHeld && tempBarrel != null)
+        if (IsHeld && barrel != null)
         {
-            Attachment.transform.localEulerAngles = new Vector3(0, 0, tempBarrel.CatchRot);
+            Attachment.transform.localEulerAngles = new Vector3(0, 0, barrel.CatchRot);
         }
 
-        if (tempBarrel == null) return;
+        if (barrel == null) return;
 
-        float target = tempBarrel.LockAngle;
+        float target = barrel.LockAngle;
         float totalThreshold = lockThreshold + LockSnapBuffer;
 
-        if (!tempBarrel.IsLocked)
+        if (!barrel.IsLocked)
         {
             if (target >= 0f)
             {
-                if (tempBarrel.CatchRot >= target - totalThreshold)
+                if (barrel.CatchRot >= target - totalThreshold)
                 {
                     DoLock(target);
                 }
             }
             else
             {
-                if (tempBarrel.CatchRot <= target + totalThreshold)
+                if (barrel.CatchRot <= target + totalThreshold)
                 {
                     DoLock(target);
                 }
@@ -269,7 +269,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
         {
             // Unlocking needs the barrel twisted back to within 2 degrees of zero, after the lock
             // grace time ends.
-            if (Mathf.Abs(tempBarrel.CatchRot) <= unlockThreshold && lockedGraceTimer <= 0f)
+            if (Mathf.Abs(barrel.CatchRot) <= unlockThreshold && lockedGraceTimer <= 0f)
             {
                 DoUnlock();
             }
@@ -278,7 +278,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
         // Only an unlocked barrel can be pulled off. Moving the hand more than
         // DetachDistanceThreshold from the point between mount front and muzzle hands the grab
         // from this interface to the attachment.
-        if (!tempBarrel.IsLocked)
+        if (!barrel.IsLocked)
         {
             if (Attachment != null && Attachment.curMount != null)
             {
@@ -317,7 +317,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     // Handles rotation of barrel for locking
     public override void FVRFixedUpdate()
     {
-        if (tempBarrel == null)
+        if (barrel == null)
         {
             base.FVRFixedUpdate();
             return;
@@ -328,28 +328,28 @@ public class MGBarrelInterface : MuzzleDeviceInterface
             // Both vectors are projected onto the plane across the barrel axis. Atan2 of the
             // triple product and the dot product gives the signed angle from new to old, in
             // -180..180.
-            Vector3 newHandForward = Vector3.ProjectOnPlane(m_hand.Input.Up, transform.forward);
-            Vector3 oldHandForward = Vector3.ProjectOnPlane(lastHandForward, transform.forward);
-            float deltaHandAngle = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(newHandForward, oldHandForward)), Vector3.Dot(newHandForward, oldHandForward)) * Mathf.Rad2Deg;
+            Vector3 newHandUp = Vector3.ProjectOnPlane(m_hand.Input.Up, transform.forward);
+            Vector3 oldHandUp = Vector3.ProjectOnPlane(lastHandUp, transform.forward);
+            float deltaHandAngle = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(newHandUp, oldHandUp)), Vector3.Dot(newHandUp, oldHandUp)) * Mathf.Rad2Deg;
 
-            Vector3 newMountForward = Vector3.ProjectOnPlane(Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : Vector3.up, transform.forward);
-            Vector3 oldMountForward = Vector3.ProjectOnPlane(lastMountForward, transform.forward);
-            float deltaMountAngle = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(newMountForward, oldMountForward)), Vector3.Dot(newMountForward, oldMountForward)) * Mathf.Rad2Deg;
+            Vector3 newMountUp = Vector3.ProjectOnPlane(Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : Vector3.up, transform.forward);
+            Vector3 oldMountUp = Vector3.ProjectOnPlane(lastMountUp, transform.forward);
+            float deltaMountAngle = Mathf.Atan2(Vector3.Dot(transform.forward, Vector3.Cross(newMountUp, oldMountUp)), Vector3.Dot(newMountUp, oldMountUp)) * Mathf.Rad2Deg;
 
             // Subtracting the hand delta and adding the mount delta tracks the hand relative to
             // the gun. A 10-degree wrist turn with the gun still adds 10; turning gun and hand
             // together adds nothing.
-            tempBarrel.CatchRot -= deltaHandAngle;
-            tempBarrel.CatchRot += deltaMountAngle;
+            barrel.CatchRot -= deltaHandAngle;
+            barrel.CatchRot += deltaMountAngle;
 
-            float target = tempBarrel.LockAngle;
+            float target = barrel.LockAngle;
             // The range is 0..LockAngle in either sign, for example -90..0 for a LockAngle of -90.
             float minClamp = Mathf.Min(0f, target);
             float maxClamp = Mathf.Max(0f, target);
-            tempBarrel.CatchRot = Mathf.Clamp(tempBarrel.CatchRot, minClamp, maxClamp);
+            barrel.CatchRot = Mathf.Clamp(barrel.CatchRot, minClamp, maxClamp);
 
-            lastHandForward = m_hand.Input.Up;
-            lastMountForward = Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : lastMountForward;
+            lastHandUp = m_hand.Input.Up;
+            lastMountUp = Attachment != null && Attachment.curMount != null ? Attachment.curMount.transform.up : lastMountUp;
         }
 
         base.FVRFixedUpdate();
@@ -359,13 +359,13 @@ public class MGBarrelInterface : MuzzleDeviceInterface
     {
         // Release is ignored unless the barrel is unlocked, back within 2 degrees of zero and past
         // the grace time.
-        if (!tempBarrel.IsLocked && Mathf.Abs(tempBarrel.CatchRot) <= unlockThreshold && lockedGraceTimer <= 0f)
+        if (!barrel.IsLocked && Mathf.Abs(barrel.CatchRot) <= unlockThreshold && lockedGraceTimer <= 0f)
         {
             base.EndInteraction(hand);
         }
     }
 
-    // Sets weather collision is toggled
+    // Sets whether collision is toggled
     private void UpdateSnappingBasedOnDistance()
     {
         if (Attachment == null || Attachment.curMount == null)
@@ -383,7 +383,7 @@ public class MGBarrelInterface : MuzzleDeviceInterface
         Vector3 closestPoint = GetClosestValidPoint(Attachment.curMount.Point_Front.position, Attachment.curMount.Point_Rear.position, transform.position);
         // When not held, collisions stay off while the barrel is near the mount or twisted more
         // than 1 degree.
-        if (Vector3.Distance(closestPoint, transform.position) < DetachDistanceThreshold || (tempBarrel != null && Mathf.Abs(tempBarrel.CatchRot) > 1f))
+        if (Vector3.Distance(closestPoint, transform.position) < DetachDistanceThreshold || (barrel != null && Mathf.Abs(barrel.CatchRot) > 1f))
         {
             SetSnapping(true);
         }
@@ -407,12 +407,12 @@ public class MGBarrelInterface : MuzzleDeviceInterface
             {
                 // Re-seeds the last directions, so the first twist delta after entering snapping
                 // excludes motion made outside it.
-                lastHandForward = m_hand.Input.Up;
+                lastHandUp = m_hand.Input.Up;
             }
 
             if (Attachment != null && Attachment.curMount != null)
             {
-                lastMountForward = Attachment.curMount.transform.up;
+                lastMountUp = Attachment.curMount.transform.up;
             }
         }
         else

@@ -124,34 +124,34 @@ public class RootGrabPointAddon : MonoBehaviour, IPartFireArmRequirement
                 if (EnableDebug)
                     Debug.Log("[RootGrabPointDebug] Adding new collider component directly to root firearm: " + _firearm.gameObject.name);
 
-                if (refCol is BoxCollider b)
+                if (refCol is BoxCollider refBox)
                 {
-                    BoxCollider bc = _firearm.gameObject.AddComponent<BoxCollider>();
+                    BoxCollider addedBox = _firearm.gameObject.AddComponent<BoxCollider>();
                     // Bakes the reference's world scale into the size. For example, size (0.1,
                     // 0.2, 0.3) with lossyScale (2, 2, 1) gives (0.2, 0.4, 0.3). Later scale
                     // changes are not followed.
-                    bc.size = Vector3.Scale(b.size, b.transform.lossyScale);
-                    _addedCollider = bc;
+                    addedBox.size = Vector3.Scale(refBox.size, refBox.transform.lossyScale);
+                    _addedCollider = addedBox;
                 }
-                else if (refCol is SphereCollider s)
+                else if (refCol is SphereCollider refSphere)
                 {
-                    SphereCollider sc = _firearm.gameObject.AddComponent<SphereCollider>();
+                    SphereCollider addedSphere = _firearm.gameObject.AddComponent<SphereCollider>();
                     // A sphere cannot scale per axis, so the largest axis is used. For example,
                     // radius 0.05 with scale (1, 3, 2) gives 0.15.
-                    sc.radius = s.radius * Mathf.Max(s.transform.lossyScale.x, s.transform.lossyScale.y, s.transform.lossyScale.z);
-                    _addedCollider = sc;
+                    addedSphere.radius = refSphere.radius * Mathf.Max(refSphere.transform.lossyScale.x, refSphere.transform.lossyScale.y, refSphere.transform.lossyScale.z);
+                    _addedCollider = addedSphere;
                 }
-                else if (refCol is CapsuleCollider c)
+                else if (refCol is CapsuleCollider refCapsule)
                 {
-                    CapsuleCollider cc = _firearm.gameObject.AddComponent<CapsuleCollider>();
+                    CapsuleCollider addedCapsule = _firearm.gameObject.AddComponent<CapsuleCollider>();
                     // Height uses the scale along the capsule's direction and radius the larger of
                     // the other two. For example, along y, radius 0.04 with scale (2, 1, 3) gives
                     // 0.12, and height 0.3 with y scale 2 gives 0.6.
-                    Vector3 scale = c.transform.lossyScale;
-                    cc.radius = c.radius * Mathf.Max(scale[(c.direction + 1) % 3], scale[(c.direction + 2) % 3]);
-                    cc.height = c.height * scale[c.direction];
-                    cc.direction = c.direction;
-                    _addedCollider = cc;
+                    Vector3 scale = refCapsule.transform.lossyScale;
+                    addedCapsule.radius = refCapsule.radius * Mathf.Max(scale[(refCapsule.direction + 1) % 3], scale[(refCapsule.direction + 2) % 3]);
+                    addedCapsule.height = refCapsule.height * scale[refCapsule.direction];
+                    addedCapsule.direction = refCapsule.direction;
+                    _addedCollider = addedCapsule;
                 }
 
                 // Any other collider type leaves _addedCollider null. Nothing is then registered,
