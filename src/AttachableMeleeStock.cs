@@ -5,10 +5,6 @@ public class AttachableMeleeStock : FVRFireArmAttachmentInterface
 {
     public Transform Point_Stock;
 
-    public AttachableMeleeStock()
-    {
-    }
-
     public override void OnAttach()
     {
         base.OnAttach();

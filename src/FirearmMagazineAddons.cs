@@ -112,31 +112,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     // Tracked main firearm
     private FVRFireArm _mainFireArm;
 
-    // Caching original base firearm settings to perfectly restore the receiver when the part is removed
-    private bool _originalUsesMagazines;
-    private FireArmMagazineType _originalMagazineType;
-    private Transform _originalMagazineMountPos;
-    private Transform _originalMagazineEjectPos;
-    private bool _originalUsesClips;
-    private FireArmClipType _originalClipType;
-    private Transform _originalClipMountPos;
-    private Transform _originalClipEjectPos;
-    private GameObject _originalClipTrigger;
-    private bool _originalUsesTopCover;
-    private bool _originalIsTopCoverUp;
-    private FireArmRoundType _originalRoundType;
-    private bool _originalUsesBelts;
-    private FVRFirearmBeltDisplayData _originalBeltDD;
-    private Transform _originalBeltBoxMountPos;
-    private Transform _originalBeltBoxEjectPos;
-    private bool _originalRequiresBoltBack;
-    private bool _origUsesDelinker;
-    private ParticleSystem _origDelinkerSystem;
-    private bool _origMagReleaseState;
-    private AudioEvent _originalMagazineInAudio;
-    private AudioEvent _originalMagazineOutAudio;
-    private FVRFireArmMagazine _originalReceiverMagazine;
-
     // Belt tracking
     private FVRFireArmMagazine _lastMagazine;
     private Transform _currentGrabPointBox;
@@ -146,7 +121,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
     private Vector3 _internalMagLocalPos;
     private Quaternion _internalMagLocalRot;
     private Transform _internalMagOriginalParent;
-    private List<GameObject> _disabledReceiverGrabTriggers = new List<GameObject>();
     private bool _needsInternalMagRestore = false;
 
     // Native Underbarrel Grenade Attachment References
@@ -406,7 +380,6 @@ public class FirearmMagazineAddons : MonoBehaviour, IPartFireArmRequirement
                     }
 
                     // Disable receiver's standard/advanced magazine grab triggers so players are forced to unload our integrated magazine
-                    _disabledReceiverGrabTriggers.Clear();
                     UniversalMagGrabTrigger[] standardGrabTriggers = value.GetComponentsInChildren<UniversalMagGrabTrigger>(true);
                     for (int i = 0; i < standardGrabTriggers.Length; i++)
                     {
